@@ -138,9 +138,7 @@ namespace SilverlightRadContextMenuCustomTheme
 
         private static IEnumerable<T> GetElementsInScreenCoordinatesFromOpenedPopups<T>(Point mousePosition) where T : UIElement
         {
-            IEnumerable<Popup> openedPopups = Enumerable.Empty<Popup>();
-            openedPopups = OpenedPopups.Reverse<Popup>();
-            return openedPopups.SelectMany(p => p.Child.GetElementsInHostCoordinates<T>(mousePosition));
+            return OpenedPopups.Reverse<Popup>().SelectMany(p => p.Child.GetElementsInHostCoordinates<T>(mousePosition));
         }
     }
 }
